@@ -286,7 +286,7 @@ namespace XpsConversion
 					}
 
 					// ページ数から使用するファイル名を作成する
-					string TextFileName = String.Format(imageIndex.ToString("00000000")) + ".txt";
+					string TextFileName = imageIndex.ToString("00000000") + ".txt";
 
 					// ファイルを出力する
 					StreamWriter sw = new StreamWriter (System.IO.Path.Combine(destination, TextFileName), false, System.Text.Encoding.GetEncoding("shift_jis"));
@@ -362,7 +362,7 @@ namespace XpsConversion
 
 						// 出力ファイル名を作成
 						string extent = GetImageExtension (Imagetype);
-						string fileName = String.Format (imageIndex.ToString ("00000000")) + extent;
+						string fileName = imageIndex.ToString ("00000000") + extent;
 
 						// ファイル指定を作成
 						string renameFileName = Path.Combine (destination, fileName);
