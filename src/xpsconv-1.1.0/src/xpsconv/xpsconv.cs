@@ -355,7 +355,7 @@ namespace XpsConversion
 							(int)((xpsPage.Size.Height + 1) * factor), this.nDpi, this.nDpi, PixelFormats.Pbgra32);
 						// 高画質モードで保存する場合に必要
 						((UIElement)xpsPage.Visual).UpdateLayout();
-						imageTarget.Render((UIElement)xpsPage.Visual);
+						imageTarget.Render(xpsPage.Visual);
 
 						ImageWriter writer = new ImageWriter (Imagetype);
 						writer.AddPage (BitmapFrame.Create (imageTarget));		//BitmapFrameはEncodingするのに必要
