@@ -331,7 +331,6 @@ namespace XpsConversion
 
 			try {
 				xpsDocument = new XpsDocument (xpsFilePath, FileAccess.Read);
-				int nPage = 1;
 
 				// 文書を変換
 				foreach (DocumentReference xpsDoc in xpsDocument.GetFixedDocumentSequence().References)
@@ -372,8 +371,6 @@ namespace XpsConversion
 
 						// バッファクリア
 						imageTarget = null;
-
-						nPage++;
 					}
 
 					// 使用済みのページを解除
