@@ -335,8 +335,6 @@ namespace XpsConversion
 				// 文書を変換
 				foreach (DocumentReference xpsDoc in xpsDocument.GetFixedDocumentSequence().References)
 				{
-					int nXpsPages = nTotalPages;
-
 					// 出力解像度
 					double factor = (this.nDpi / 96.0);
 
@@ -344,7 +342,7 @@ namespace XpsConversion
 					string destination = System.IO.Path.GetDirectoryName (xpsFilePath);
 
 					// ページ毎に繰り返し
-					for (int imageIndex = 0 ; imageIndex < nXpsPages; imageIndex++)
+					for (int imageIndex = 0 ; imageIndex < nTotalPages; imageIndex++)
 					{
 						// ページ取得
 						xpsPage = xpsDoc.GetDocument (true).DocumentPaginator.GetPage (imageIndex);
